@@ -299,11 +299,8 @@ namespace UnityEngine
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, samples = new float[lengthSamples * channels], channels = channels, frequency = frequency };
 
-        public bool SetData(float[] data, int offsetSamples)
-        {
+        public void SetData(float[] data, int offsetSamples) =>
             Array.Copy(data, 0, samples, offsetSamples * channels, data.Length);
-            return true;
-        }
     }
 
     public class AudioSource : Component
