@@ -267,11 +267,12 @@ namespace UnityEngine
             float best = float.MaxValue;
             foreach (BoxCollider box in Boxes())
             {
+                Vector3 min = box.Min, max = box.Max;
                 float enter = 0f, exit = maxDistance;
                 int axis = -1;
                 for (int a = 0; a < 3 && enter <= exit; a++)
                 {
-                    float o = origin[a], d = direction[a], lo = box.Min[a], hi = box.Max[a];
+                    float o = origin[a], d = direction[a], lo = min[a], hi = max[a];
                     if (d == 0f) { if (o < lo || o > hi) exit = -1f; continue; }
                     float t1 = (lo - o) / d, t2 = (hi - o) / d;
                     if (t1 > t2) { float t = t1; t1 = t2; t2 = t; }
