@@ -22,7 +22,7 @@ namespace WhoopeeCushions
 
         private static bool Find()
         {
-            if (_active != null) return true;
+            if (_active != null && _mult != null) return true;
             // Unscaled time, so the retry pause still runs out while the game is paused or slowed.
             if (Time.unscaledTime < _nextSearch) return false;
             _nextSearch = Time.unscaledTime + 2f;
