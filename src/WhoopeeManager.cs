@@ -486,7 +486,7 @@ namespace WhoopeeCushions
             _texture.anisoLevel = 4;
 
             // Sprites/Default is unlit with alpha blending. The Standard fallback is switched to
-            // cutout by hand: keyword, blend factors and alpha-test queue 2450.
+            // cutout by hand: keyword, blend factors and alpha-test queue.
             Shader shader = Shader.Find("Sprites/Default");
             bool unlit = shader != null;
             if (!unlit) shader = Shader.Find("Standard");
@@ -497,11 +497,11 @@ namespace WhoopeeCushions
             if (!unlit)
             {
                 _material.SetFloat("_Mode", 1f); // cutout
-                _material.SetInt("_SrcBlend", 1); // One
-                _material.SetInt("_DstBlend", 0); // Zero
+                _material.SetInt("_SrcBlend", (int)BlendMode.One);
+                _material.SetInt("_DstBlend", (int)BlendMode.Zero);
                 _material.SetInt("_ZWrite", 1);
                 _material.EnableKeyword("_ALPHATEST_ON");
-                _material.renderQueue = 2450;
+                _material.renderQueue = (int)RenderQueue.AlphaTest;
                 _material.SetFloat("_Cutoff", 0.5f);
                 _material.SetFloat("_Glossiness", 0f);
             }

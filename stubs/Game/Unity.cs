@@ -359,6 +359,8 @@ namespace UnityEngine.AI
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On }
+    public enum BlendMode { Zero, One }
+    public enum RenderQueue { AlphaTest = 2450 }
 }
 
 namespace UnityEngine.Audio
