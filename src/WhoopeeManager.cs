@@ -82,8 +82,7 @@ namespace WhoopeeCushions
             TickPendingAlerts();
             TickPopping();
 
-            bool inLevel = IsInLevel();
-            if (!inLevel)
+            if (!IsInLevel())
             {
                 // Clears only on the way out of a level, not on every frame spent outside one.
                 if (_wasInLevel)
