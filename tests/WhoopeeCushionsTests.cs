@@ -1,4 +1,4 @@
-// The jobs of ../shared/JOBS.md, each run through WhoopeePlugin as the example's host loads it, on the
+// What the plug-in does, each run through WhoopeePlugin as the example's host loads it, on the
 // example's level and the stand-ins' frames.
 using System;
 using System.Collections.Generic;
@@ -16,7 +16,7 @@ using Xunit;
 // The plug-in's state is static, so tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-public class JobTests : IDisposable
+public class WhoopeeCushionsTests : IDisposable
 {
     private static readonly string ConfigPath =
         Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config", WhoopeePlugin.Guid + ".cfg");
@@ -24,7 +24,7 @@ public class JobTests : IDisposable
     private static readonly AudioManager Manager;
     private readonly StringWriter _log = new StringWriter();
 
-    static JobTests()
+    static WhoopeeCushionsTests()
     {
         // The plug-in looks for the Clapper once per process: its assembly is loaded before any alert.
         _ = typeof(ClapperMonster);
@@ -33,7 +33,7 @@ public class JobTests : IDisposable
         Manager = AudioManager.instance;
     }
 
-    public JobTests()
+    public WhoopeeCushionsTests()
     {
         Console.SetOut(_log);
         SemiFunc.Investigations.Clear();
